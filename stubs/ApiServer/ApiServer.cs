@@ -37,16 +37,15 @@ namespace ApiServer
                 {
                     return;
                 }
-                string type = "text/plain";
-                byte[] body = answer(context.Request.QueryString, context.Response, ref type);
-                context.Response.ContentType = type;
+                context.Response.ContentType = "text/plain";
+                byte[] body = answer(context.Request.QueryString, context.Response);
                 context.Response.ContentLength64 = body.Length;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
             }
         }
 
-        private byte[] answer(System.Collections.Specialized.NameValueCollection query, System.Net.HttpListenerResponse response, ref string type)
+        private byte[] answer(System.Collections.Specialized.NameValueCollection query, System.Net.HttpListenerResponse response)
         {
             switch (query["cmd"])
             {
@@ -59,13 +58,13 @@ namespace ApiServer
                     response.StatusCode = 403;
                     return System.Text.Encoding.UTF8.GetBytes("Licence refused.");
                 case "GetUpdate":
-                    return update(query["npbuild"], ref type);
+                    return update(query["npbuild"], response);
             }
             response.StatusCode = 400;
             return System.Text.Encoding.UTF8.GetBytes("Unknown command.");
         }
 
-        private byte[] update(string npbuild, ref string type)
+        private byte[] update(string npbuild, System.Net.HttpListenerResponse response)
         {
             long newest;
             long.TryParse(npbuild, out newest);
@@ -97,7 +96,7 @@ namespace ApiServer
                     }
                 }
             }
-            type = "application/zip";
+            response.ContentType = "application/zip";
             return zipped.ToArray();
         }
 
