@@ -152,6 +152,7 @@ namespace PelraNix
             LansaTia.MariaDB.removeUpdateTables();
 
             System.Diagnostics.Process mysqldump = LansaTia.MariaDB.startMySQLDump();
+            System.Threading.Tasks.Task<string> stErrorReading = mysqldump.StandardError.ReadToEndAsync();
 
             string lastStdoutText = "";
 
@@ -227,7 +228,7 @@ namespace PelraNix
             setLblExporting("Export Complete!");
 
             
-            string stError = mysqldump.StandardError.ReadToEnd();
+            string stError = stErrorReading.Result;
             string verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
             stError = stError.Replace(verst, "");
 
@@ -327,6 +328,7 @@ namespace PelraNix
                 {
                     throw new System.Exception("Failed to start mysql input [E69214587345]");
                 }
+                System.Threading.Tasks.Task<string> stErrorReading = mysqldump.StandardError.ReadToEndAsync();
                 ConsoleWriteLine(" Opened.");
 
                 try
@@ -347,6 +349,7 @@ namespace PelraNix
                     System.Threading.Thread.Sleep(500);
 
                     string lastParsedStringData = "";
+                    string unsentStringData = "";
 
                     setPBImportValue(0);
                     setPBImportMax(1000);
@@ -379,11 +382,17 @@ namespace PelraNix
                             {
                                 break;
                             }
-                            string stData = System.Text.Encoding.ASCII.GetString(data, 0, read);
+                            string stData = unsentStringData + System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(data, 0, read);
+                            if (fs.Position < fs.Length)
+                            {
+                                int lineEnd = stData.LastIndexOf('\n') + 1;
+                                unsentStringData = stData.Substring(lineEnd);
+                                stData = stData.Substring(0, lineEnd);
+                            }
 
                             stData = rxAlterDefiner.Replace(rxAlterSchemas.Replace(stData, ""), rxAlterDefinerReplacement);
                             stData = stData.Replace(rmAlterSandboxMode, "");
-                            byte[] toSend = System.Text.Encoding.ASCII.GetBytes(stData);
+                            byte[] toSend = System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(stData);
 
                             if (firstRead == true)
                             {
@@ -462,7 +471,7 @@ namespace PelraNix
                         {
                             fs.Close();
                             mysqldump.StandardInput.Close();
-                            string errTxtx = mysqldump.StandardError.ReadToEnd();
+                            string errTxtx = stErrorReading.Result;
 
                             if (hasPrintedText == true)
                             {
@@ -484,7 +493,7 @@ namespace PelraNix
                     fs.Close();
                     mysqldump.StandardInput.Close();
 
-                    string stError = mysqldump.StandardError.ReadToEnd();
+                    string stError = stErrorReading.Result;
 
                     System.Text.RegularExpressions.Regex rmSQLLog = new System.Text.RegularExpressions.Regex(@" at line \d+:");
                     stError = rmSQLLog.Replace(stError, "");

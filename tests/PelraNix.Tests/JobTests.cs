@@ -32,6 +32,14 @@ namespace PelraNix.Tests
             return typeof(frmMain).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, System.Array.ConvertAll(args, a => a.GetType()), null).Invoke(form, args);
         }
 
+        private void finishes(string method, string file)
+        {
+            System.Threading.Thread job = new System.Threading.Thread(() => call(method, file));
+            job.IsBackground = true;
+            job.Start();
+            Xunit.Assert.True(job.Join(60 * 1000), method + " did not finish");
+        }
+
         private T field<T>(string name)
         {
             return (T)typeof(frmMain).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
@@ -104,14 +112,14 @@ namespace PelraNix.Tests
         {
             sql("DROP DATABASE IF EXISTS lansatia;");
             string dump = installation + "import.sql";
-            System.IO.File.WriteAllText(dump, "CREATE DATABASE IF NOT EXISTS `elsewhere`;\nUSE `elsewhere`;\nDROP TABLE IF EXISTS `items`;\nCREATE TABLE `items` (`id` int);\nINSERT INTO `items` VALUES (42);\n"
+            System.IO.File.WriteAllText(dump, "/*!40101 SET NAMES utf8mb4 */;\nCREATE DATABASE IF NOT EXISTS `elsewhere`;\nUSE `elsewhere`;\nDROP TABLE IF EXISTS `items`;\nCREATE TABLE `items` (`id` int, `name` varchar(20)) CHARSET=utf8mb4;\nINSERT INTO `items` VALUES (42,'Gr\u00fc\u00dfe');\n"
                 + "/*!50001 CREATE ALGORITHM=UNDEFINED */\n/*!50013 DEFINER=`someone`@`localhost` SQL SECURITY DEFINER */\n/*!50001 VIEW `items_view` AS select `id` from `items` */;\n");
             System.IO.File.WriteAllText(installation + "www/npinstall.php", "<?php");
             System.IO.File.WriteAllText(installation + "www/dbupdate.sql.last", "-- update");
 
             call("ImportFromSQL_Main", dump);
 
-            Xunit.Assert.Equal("42", sql("SELECT id FROM lansatia.items;"));
+            Xunit.Assert.Equal("42\t4772C3BCC39F65", sql("SELECT id, HEX(name) FROM lansatia.items;"));
             Xunit.Assert.Equal("lansatia@127.0.0.1", sql("SELECT DEFINER FROM information_schema.VIEWS WHERE TABLE_SCHEMA = 'lansatia';"));
             Xunit.Assert.False(System.IO.File.Exists(installation + "www/npinstall.php"));
             Xunit.Assert.Equal("-- update", System.IO.File.ReadAllText(installation + "www/dbupdate.sql"));
@@ -136,6 +144,33 @@ namespace PelraNix.Tests
             Xunit.Assert.Equal("FILE READ ERROR", field<System.Windows.Forms.Label>("lblImport").Text);
 
             freshDatabase();
+            System.Text.StringBuilder failing = new System.Text.StringBuilder();
+            for (int i = 0; i < 3000; i++)
+            {
+                failing.Append("INSERT INTO `missing` VALUES (" + i + ");\n");
+            }
+            System.IO.File.WriteAllText(installation + "failing.sql", failing.ToString());
+            finishes("ImportFromSQL", installation + "failing.sql");
+            Xunit.Assert.Contains("Table 'lansatia.missing' doesn't exist", field<System.Windows.Forms.TextBox>("txtConsole").Text);
+
+            System.Text.StringBuilder tables = new System.Text.StringBuilder();
+            for (int i = 0; i < 500; i++)
+            {
+                tables.Append("CREATE TABLE lansatia.table_with_a_name_long_enough_to_fill_the_error_pipe_" + i + " (id INT);\n");
+            }
+            sql(tables.ToString());
+            System.IO.File.WriteAllText(installation + "my.cnf", "[mysqldump]\nverbose\n");
+            System.Environment.SetEnvironmentVariable("MYSQL_HOME", installation);
+            try
+            {
+                finishes("SaveExport", installation + "verbose.sql");
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("MYSQL_HOME", null);
+            }
+            Xunit.Assert.Contains("-- Retrieving rows...", field<System.Windows.Forms.TextBox>("txtConsole").Text);
+
             typeof(frmMain).GetField("killExportThread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, true);
             call("SaveExport_Main", installation + "canceled.sql");
             Xunit.Assert.False(System.IO.File.Exists(installation + "canceled.sql"));
