@@ -258,12 +258,12 @@ namespace PelraNix
             setExportViewAsDone();
         }
 
-        private void ImportFromSQL(object _saveas)
+        private void ImportFromSQL(object _importFile)
         {
-            string saveas = (string)_saveas;
+            string importFile = (string)_importFile;
             try
             {
-                this.ImportFromSQL_Main(saveas);
+                this.ImportFromSQL_Main(importFile);
             }
             catch (System.Exception e)
             {
@@ -273,13 +273,13 @@ namespace PelraNix
                 return;
             }
         }
-        private void ImportFromSQL_Main(string saveas)
+        private void ImportFromSQL_Main(string importFile)
         {
             try
             {
-                if (System.IO.File.Exists(saveas) == false)
+                if (System.IO.File.Exists(importFile) == false)
                 {
-                    ConsoleWriteLine("ERROR: File '" + saveas + "' does not exist, or cannot be read!");
+                    ConsoleWriteLine("ERROR: File '" + importFile + "' does not exist, or cannot be read!");
                     setLblImport("FILE READ ERROR");
                     setImportViewAsDone();
                     return;
@@ -322,29 +322,29 @@ namespace PelraNix
 
                 ConsoleWrite("Opening MySQL Pipe...");
                 setLblImport("Opening MySQL Pipe...");
-                System.Diagnostics.Process mysqldump = LansaTia.MariaDB.startMySQLInput();
+                System.Diagnostics.Process mysqlInput = LansaTia.MariaDB.startMySQLInput();
                 System.Threading.Thread.Sleep(500);
-                if (mysqldump == null)
+                if (mysqlInput == null)
                 {
                     throw new System.Exception("Failed to start mysql input [E69214587345]");
                 }
-                System.Threading.Tasks.Task<string> stErrorReading = mysqldump.StandardError.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> stErrorReading = mysqlInput.StandardError.ReadToEndAsync();
                 ConsoleWriteLine(" Opened.");
 
                 try
                 {
                     ConsoleWriteLine("Creating Schema...");
                     setLblImport("Creating Schema...");
-                    ConsoleWrite("CREATE DATABASE IF NOT EXISTS `lansatia`"); mysqldump.StandardInput.Write("CREATE DATABASE IF NOT EXISTS `lansatia`;\r\n"); ConsoleWriteLine(";");
+                    ConsoleWrite("CREATE DATABASE IF NOT EXISTS `lansatia`"); mysqlInput.StandardInput.Write("CREATE DATABASE IF NOT EXISTS `lansatia`;\r\n"); ConsoleWriteLine(";");
                     System.Threading.Thread.Sleep(500);
-                    ConsoleWrite("USE `lansatia`"); mysqldump.StandardInput.Write("USE `lansatia`;\r\n"); ConsoleWriteLine(";");
+                    ConsoleWrite("USE `lansatia`"); mysqlInput.StandardInput.Write("USE `lansatia`;\r\n"); ConsoleWriteLine(";");
                     System.Threading.Thread.Sleep(500);
 
 
 
                     ConsoleWrite("Opening Import File... ");
                     setLblImport("Opening Import File...");
-                    System.IO.FileStream fs = System.IO.File.Open(saveas, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                    System.IO.FileStream fs = System.IO.File.Open(importFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                     ConsoleWriteLine(" " + fs.Length.ToString() + " bytes");
                     System.Threading.Thread.Sleep(500);
 
@@ -402,7 +402,7 @@ namespace PelraNix
                             int ts_write = 0;
                             while (ts_write < toSend.Length)
                             {
-                                mysqldump.StandardInput.BaseStream.Write(toSend, ts_write, ((toSend.Length - ts_write) > freadSize) ? freadSize : (toSend.Length - ts_write));
+                                mysqlInput.StandardInput.BaseStream.Write(toSend, ts_write, ((toSend.Length - ts_write) > freadSize) ? freadSize : (toSend.Length - ts_write));
                                 ts_write += freadSize;
                             }
 
@@ -470,7 +470,7 @@ namespace PelraNix
                         catch (System.Exception e)
                         {
                             fs.Close();
-                            mysqldump.StandardInput.Close();
+                            mysqlInput.StandardInput.Close();
                             string errTxtx = stErrorReading.Result;
 
                             if (hasPrintedText == true)
@@ -491,7 +491,7 @@ namespace PelraNix
                     }
 
                     fs.Close();
-                    mysqldump.StandardInput.Close();
+                    mysqlInput.StandardInput.Close();
 
                     string stError = stErrorReading.Result;
 
@@ -516,7 +516,7 @@ namespace PelraNix
                 {
                     try
                     {
-                        mysqldump.Kill();
+                        mysqlInput.Kill();
                     }
                     catch { }
 
@@ -527,7 +527,7 @@ namespace PelraNix
 
                 ConsoleWriteLine("Import Complete!");
                 setLblImport("Import Complete!");
-                mysqldump.WaitForExit();
+                mysqlInput.WaitForExit();
             }
             catch (System.Exception e)
             {
