@@ -4,7 +4,7 @@ namespace PelraNix
     {
         private System.Collections.Generic.Dictionary<string, string> CheckDependencies_DownloadRequirements()
         {
-            System.Collections.Generic.Dictionary<string, string> r = new System.Collections.Generic.Dictionary<string, string>();
+            System.Collections.Generic.Dictionary<string, string> requirements = new System.Collections.Generic.Dictionary<string, string>();
 
             System.Net.HttpWebResponse response;
             string nplic = getNPLic();
@@ -47,13 +47,13 @@ namespace PelraNix
 
                 if (rtn.Length < 4)
                 {
-                    return r;
+                    return requirements;
                 }
 
                 string ini_section = "VC";
-                foreach (string line_line in rtn.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'))
+                foreach (string rawLine in rtn.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'))
                 {
-                    string line = line_line.Trim();
+                    string line = rawLine.Trim();
 
                     if ((line.Length == 0) || line.StartsWith("#") || line.StartsWith("//"))
                     {
@@ -69,17 +69,17 @@ namespace PelraNix
                     {
                         string[] lineSplit = line.Split(new char[] { '=' }, 2);
 
-                        r[(ini_section + "." + lineSplit[0]).ToUpper().Trim()] = lineSplit[1].Trim();
+                        requirements[(ini_section + "." + lineSplit[0]).ToUpper().Trim()] = lineSplit[1].Trim();
                     }
                     else
                     {
-                        r[(ini_section + "." + line).ToUpper().Trim()] = "";
+                        requirements[(ini_section + "." + line).ToUpper().Trim()] = "";
                     }
                 }
 
-                return r;
+                return requirements;
             }
-            return r;
+            return requirements;
         }
 
         public event System.EventHandler onInstallLicenseCheckSucceed;
@@ -229,23 +229,23 @@ namespace PelraNix
 
             
             string stError = stErrorReading.Result;
-            string verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
-            stError = stError.Replace(verst, "");
+            string knownError = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
+            stError = stError.Replace(knownError, "");
 
-            verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'localhost') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'localhost') does not exist\" when using LOCK TABLES\r\n";
-            stError = stError.Replace(verst, "");
+            knownError = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'localhost') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'localhost') does not exist\" when using LOCK TABLES\r\n";
+            stError = stError.Replace(knownError, "");
 
-            verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'127.0.0.1') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'127.0.0.1') does not exist\" when using LOCK TABLES\r\n";
-            stError = stError.Replace(verst, "");
+            knownError = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'127.0.0.1') does not exist\" when using LOCK TABLES\r\nmysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'127.0.0.1') does not exist\" when using LOCK TABLES\r\n";
+            stError = stError.Replace(knownError, "");
 
-            verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
-            stError = stError.Replace(verst, "");
+            knownError = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('ccf'@'localhost') does not exist\" when using LOCK TABLES\r\n";
+            stError = stError.Replace(knownError, "");
 
-            verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'localhost') does not exist\" when using LOCK TABLES\r\n";
-            stError = stError.Replace(verst, "");
+            knownError = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'localhost') does not exist\" when using LOCK TABLES\r\n";
+            stError = stError.Replace(knownError, "");
 
-            verst = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'127.0.0.1') does not exist\" when using LOCK TABLES\r\n";
-            stError = stError.Replace(verst, "");
+            knownError = "mysqldump.exe: Got error: 1449: \"The user specified as a definer ('lansatia_clean'@'127.0.0.1') does not exist\" when using LOCK TABLES\r\n";
+            stError = stError.Replace(knownError, "");
 
             
             mysqldump.WaitForExit();
@@ -305,12 +305,12 @@ namespace PelraNix
                         {
                             if (silent)
                                 throw;
-                            System.Windows.Forms.DialogResult x = System.Windows.Forms.MessageBox.Show("Failed to copy www\\dbupdate.sql to www\\dbupdate.sql.last!\n\nException: " + ex.Message, "Error!", System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore, System.Windows.Forms.MessageBoxIcon.Warning);
-                            if (x == System.Windows.Forms.DialogResult.Retry)
+                            System.Windows.Forms.DialogResult choice = System.Windows.Forms.MessageBox.Show("Failed to copy www\\dbupdate.sql to www\\dbupdate.sql.last!\n\nException: " + ex.Message, "Error!", System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore, System.Windows.Forms.MessageBoxIcon.Warning);
+                            if (choice == System.Windows.Forms.DialogResult.Retry)
                             {
                                 continue;
                             }
-                            if (x == System.Windows.Forms.DialogResult.Abort)
+                            if (choice == System.Windows.Forms.DialogResult.Abort)
                             {
                                 throw;
                             }
@@ -364,7 +364,7 @@ namespace PelraNix
                     string lastFoundTableName = "";
 
                     bool firstRead = true;
-                    int freadSize = 1024 * 4;
+                    int writeSize = 1024 * 4;
                     bool hasPrintedText = false;
 
                     int lastpercent5 = -1;
@@ -399,11 +399,11 @@ namespace PelraNix
                                 ConsoleWriteLine("Passthru to write stream... ");
                             }
                             
-                            int ts_write = 0;
-                            while (ts_write < toSend.Length)
+                            int written = 0;
+                            while (written < toSend.Length)
                             {
-                                mysqlInput.StandardInput.BaseStream.Write(toSend, ts_write, ((toSend.Length - ts_write) > freadSize) ? freadSize : (toSend.Length - ts_write));
-                                ts_write += freadSize;
+                                mysqlInput.StandardInput.BaseStream.Write(toSend, written, ((toSend.Length - written) > writeSize) ? writeSize : (toSend.Length - written));
+                                written += writeSize;
                             }
 
                             if (firstRead == true)
@@ -412,9 +412,9 @@ namespace PelraNix
                                 hasPrintedText = true;
                             }
                             
-                            string ST_DATA = System.Text.Encoding.ASCII.GetString(data);
-                            string subject = ST_DATA + lastParsedStringData;
-                            lastParsedStringData = ST_DATA;
+                            string asciiData = System.Text.Encoding.ASCII.GetString(data);
+                            string subject = asciiData + lastParsedStringData;
+                            lastParsedStringData = asciiData;
 
                             int searchDropTable = subject.IndexOf("DROP TABLE IF EXISTS `");
                             if (searchDropTable != -1)
@@ -471,16 +471,16 @@ namespace PelraNix
                         {
                             fs.Close();
                             mysqlInput.StandardInput.Close();
-                            string errTxtx = stErrorReading.Result;
+                            string errorText = stErrorReading.Result;
 
                             if (hasPrintedText == true)
                             {
                                 ConsoleWriteLine("");
                             }
 
-                            if (errTxtx != "")
+                            if (errorText != "")
                             {
-                                throw new System.Exception(errTxtx + "\n\n---ORG--\n\n" + e.Message + "\n\n--- CALL STACK ---\n" + e.StackTrace);
+                                throw new System.Exception(errorText + "\n\n---ORG--\n\n" + e.Message + "\n\n--- CALL STACK ---\n" + e.StackTrace);
                             }
                             throw e;
                         }
@@ -498,14 +498,14 @@ namespace PelraNix
                     System.Text.RegularExpressions.Regex rmSQLLog = new System.Text.RegularExpressions.Regex(@" at line \d+:");
                     stError = rmSQLLog.Replace(stError, "");
 
-                    string verst = "ERROR 1231 (42000) Variable 'time_zone' can't be set to the value of 'NULL'\r\n";
-                    stError = stError.Replace(verst, "");
+                    string knownError = "ERROR 1231 (42000) Variable 'time_zone' can't be set to the value of 'NULL'\r\n";
+                    stError = stError.Replace(knownError, "");
 
-                    verst = "ERROR 1298 (HY000) Unknown or incorrect time zone: 'NULL'\r\n";
-                    stError = stError.Replace(verst, "");
+                    knownError = "ERROR 1298 (HY000) Unknown or incorrect time zone: 'NULL'\r\n";
+                    stError = stError.Replace(knownError, "");
 
-                    verst = "ERROR ASCII '\\0' appeared in the statement, but this is not allowed unless option --binary-mode is enabled and mysql is run in non-interactive mode. Set --binary-mode to 1 if ASCII '\\0' is expected. Query: ''.\r\n";
-                    stError = stError.Replace(verst, "");
+                    knownError = "ERROR ASCII '\\0' appeared in the statement, but this is not allowed unless option --binary-mode is enabled and mysql is run in non-interactive mode. Set --binary-mode to 1 if ASCII '\\0' is expected. Query: ''.\r\n";
+                    stError = stError.Replace(knownError, "");
 
                     if (stError != "")
                     {
