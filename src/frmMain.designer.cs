@@ -7,8 +7,7 @@ namespace PelraNix
             System.Collections.Generic.Dictionary<string, string> requirements = new System.Collections.Generic.Dictionary<string, string>();
 
             System.Net.HttpWebResponse response;
-            string nplic = getNPLic();
-            string geturls = LansaTia.Core.API_URL + "?cmd=GetDepRequirements&nplic=" + System.Uri.EscapeUriString(nplic) + "&os=" + System.Uri.EscapeUriString(System.Environment.OSVersion.Version.ToString()) + (this.isLauncherTask ? "&checkonly=1" : "");
+            string geturls = LansaTia.Core.API_URL + "?cmd=GetDepRequirements&nplic=" + System.Uri.EscapeUriString(getNPLic()) + "&os=" + System.Uri.EscapeUriString(System.Environment.OSVersion.Version.ToString()) + (this.isLauncherTask ? "&checkonly=1" : "");
             geturls += "&npbuild=" + System.Uri.EscapeUriString(LansaTia.Installation.getNPBuild());
             geturls += "&channel=" + System.Uri.EscapeUriString(LansaTia.Installation.getReleasechannel());
             geturls += "&phpversion=" + System.Uri.EscapeUriString(LansaTia.Installation.getPHPVersion());
@@ -36,7 +35,7 @@ namespace PelraNix
                 while (true)
                 {
                     byte[] data = new byte[0x2800];
-                    int read = receiveStream.Read(data, 0, 0x2800);
+                    int read = receiveStream.Read(data, 0, data.Length);
                     if (read == 0)
                     {
                         break;
@@ -176,7 +175,7 @@ namespace PelraNix
                 }
 
                 byte[] data = new byte[0x400];
-                int read = mysqldump.StandardOutput.BaseStream.Read(data, 0, 0x400);
+                int read = mysqldump.StandardOutput.BaseStream.Read(data, 0, data.Length);
                 if (read == 0)
                 {
                     break;
@@ -194,7 +193,7 @@ namespace PelraNix
 
                     if (subject.Length > startOff)
                     {
-                        double percentage = ((int)subject[startOff].ToString().ToLower()[0] - 97) / 24d * 1000d;
+                        double percentage = (subject[startOff].ToString().ToLower()[0] - 97) / 24d * 1000d;
                         if (percentage > 1000)
                         {
                             percentage = 1000;
@@ -423,7 +422,7 @@ namespace PelraNix
 
                                 if (subject.Length > startOff)
                                 {
-                                    double percentage = ((int)subject[startOff].ToString().ToLower()[0] - 97) / 24d * 1000d;
+                                    double percentage = (subject[startOff].ToString().ToLower()[0] - 97) / 24d * 1000d;
                                     if (percentage > 1000)
                                     {
                                         percentage = 1000;
@@ -457,7 +456,7 @@ namespace PelraNix
                                 }
                             }
 
-                            int cpercent5 = (int)System.Math.Floor((double)fs.Position / (double)fs.Length * 100 / 5);
+                            int cpercent5 = (int)System.Math.Floor((double)fs.Position / fs.Length * 100 / 5);
                             if (cpercent5 != lastpercent5)
                             {
                                 lastpercent5 = cpercent5;
